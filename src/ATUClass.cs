@@ -1432,7 +1432,7 @@ public class ATUClass
 	/// freq is in MHz. A transverter index of 0 or more maps to VHF0 plus that index, whatever the
 	/// frequency. WWV needs an exact equality, so 10.0001 is GEN.
 	/// </summary>
-	private Band BandByFreq(double freq, int xvtr_index, bool tx, FRSRegion region)
+	public Band BandByFreq(double freq, int xvtr_index, bool tx, FRSRegion region)
     {
         // NB: just some value in VHF-UHF range
         if (xvtr_index >= 0) return (Band)((int)Band.VHF0 + xvtr_index);
