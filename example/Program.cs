@@ -76,7 +76,7 @@ public class AtuHost
         else if (cmd == "rename" && w.Length == 3)
         {
             atu.Init(version, ref currentProfileName, false, ref high_swr, ref high_swr_no_limit, ref swr_thresh, ref swr_retune_target);
-            atu.Rename(w[1], w[2], ref currentProfileName);
+            atu.Rename(w[1], w[2], ref currentProfileName, high_swr, high_swr_no_limit, swr_thresh, swr_retune_target);
             output.WriteLine("Current profile: " + currentProfileName);
         }
         else if (cmd == "delete" && w.Length == 2)

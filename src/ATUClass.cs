@@ -1189,13 +1189,20 @@ public class ATUClass
 
     /// <summary>
     /// Writes the old key's entries under newName in the saved text only. The in-memory table keeps
-    /// the old key, and the SWR settings are not written into this row.
+    /// the old key. The SWR settings follow profileLast_ as Exit writes them, and a current profile
+    /// named oldName becomes newName.
     /// </summary>
-    public void Rename(string oldName, string newName, ref string currentProfileName)
+    public void Rename(string oldName, string newName, ref string currentProfileName, double high_swr, bool high_swr_no_limit, double swr_thresh, double swr_retune_target)
     {
         ArrayList mems = new ArrayList();
+        if (currentProfileName == oldName)
+            currentProfileName = newName;
         string tuneMemory = "atu_memory/";
         tuneMemory += "profileLast_" + currentProfileName;
+        tuneMemory += "|" + high_swr.ToString("f1");
+        tuneMemory += "|" + high_swr_no_limit.ToString();
+        tuneMemory += "|" + swr_thresh.ToString("f1");
+        tuneMemory += "|" + swr_retune_target.ToString("f1");
         foreach (DictionaryEntry de in antennaProfiles)
         {
             tuneMemory += "|Profile_";
