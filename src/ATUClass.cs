@@ -1019,6 +1019,7 @@ public class ATUClass
             ds = new DataSet("Data");
         }
 
+        antennaProfiles.Clear();
         ArrayList mems = ATUClass.GetVars("State");
         mems.Sort();
 
