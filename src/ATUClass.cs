@@ -1159,13 +1159,7 @@ public class ATUClass
     public void Exit(ArrayList deletedProfileList, ref string currentProfileName, double high_swr, bool high_swr_no_limit, double swr_thresh, double swr_retune_target)
     {
         ArrayList mems = new ArrayList();
-        string tuneMemory = "atu_memory/";
-        tuneMemory += "profileLast_" + currentProfileName;
-        // "f1" keeps one decimal, so 1.75 is stored and reloaded as 1.8.
-        tuneMemory += "|" + high_swr.ToString("f1");
-        tuneMemory += "|" + high_swr_no_limit.ToString();
-        tuneMemory += "|" + swr_thresh.ToString("f1");
-        tuneMemory += "|" + swr_retune_target.ToString("f1");
+        string tuneMemory = atu_memory_head(currentProfileName, high_swr, high_swr_no_limit, swr_thresh, swr_retune_target);
         foreach (DictionaryEntry de in antennaProfiles)
         {
             if (!deletedProfileList.Contains(de.Key.ToString()))
@@ -1198,12 +1192,7 @@ public class ATUClass
         ArrayList mems = new ArrayList();
         if (currentProfileName == oldName)
             currentProfileName = newName;
-        string tuneMemory = "atu_memory/";
-        tuneMemory += "profileLast_" + currentProfileName;
-        tuneMemory += "|" + high_swr.ToString("f1");
-        tuneMemory += "|" + high_swr_no_limit.ToString();
-        tuneMemory += "|" + swr_thresh.ToString("f1");
-        tuneMemory += "|" + swr_retune_target.ToString("f1");
+        string tuneMemory = atu_memory_head(currentProfileName, high_swr, high_swr_no_limit, swr_thresh, swr_retune_target);
         foreach (DictionaryEntry de in antennaProfiles)
         {
             tuneMemory += "|Profile_";
@@ -1228,6 +1217,22 @@ public class ATUClass
         SaveVars("State", ref mems);
         Update();
         ds = null;
+    }
+
+    /// <summary>
+    /// The start of the atu_memory row that Exit and Rename write: the last profile and the four SWR
+    /// settings, in the order Init reads them.
+    /// </summary>
+    private string atu_memory_head(string currentProfileName, double high_swr, bool high_swr_no_limit, double swr_thresh, double swr_retune_target)
+    {
+        string tuneMemory = "atu_memory/";
+        tuneMemory += "profileLast_" + currentProfileName;
+        // "f1" keeps one decimal, so 1.75 is stored and reloaded as 1.8.
+        tuneMemory += "|" + high_swr.ToString("f1");
+        tuneMemory += "|" + high_swr_no_limit.ToString();
+        tuneMemory += "|" + swr_thresh.ToString("f1");
+        tuneMemory += "|" + swr_retune_target.ToString("f1");
+        return tuneMemory;
     }
 
     // Save Form Fata
