@@ -54,11 +54,11 @@ public class ATUClass
         double last_min_swr = 99.0;
         double last_ref_pow = 99.0;
         double curr_ref_pow = 99.0;
-        double curr_min_swr = 99.0;
+        double curr_min_ref_pow = 99.0;
         double min_rho_mag = 99.0;
-        int ftmp = 0;
+        int min_l = 0;
         int sweep_count = 0;
-        int C = 0;
+        int min_c = 0;
         int f = 0;
         TuneMemory tmem = new TuneMemory();
 
@@ -222,8 +222,8 @@ public class ATUClass
                                 if ((tun_swr < swr_retune_target) && (tun_swr < byp_swr))
                                 {
                                     last_tune_result = "TuneSuccessful";
-                                    ftmp = tmem.min_l;
-                                    C = tmem.min_c;
+                                    min_l = tmem.min_l;
+                                    min_c = tmem.min_c;
                                     last_min_swr = tmem.min_swr;
                                     min_rho_mag = tmem.rho_mag;
                                     degrees_now = tmem.rho_phase;
@@ -459,8 +459,8 @@ public class ATUClass
                                     // and for memory.
                                     if (tun_ref_pow < curr_ref_pow || (tun_swr < last_min_swr && tun_swr < 8.0))
                                     {
-                                        ftmp = Lvalue_decimal;
-                                        C = Cvalue_decimal;
+                                        min_l = Lvalue_decimal;
+                                        min_c = Cvalue_decimal;
                                         last_min_swr = tun_swr;
                                         curr_ref_pow = tun_ref_pow;
                                         degrees_now = degrees;
@@ -483,15 +483,14 @@ public class ATUClass
                                     }
                                     else
                                     {
-                                        // Despite its name, curr_min_swr holds reflected power
-                                        // here. It is reset to 99 after every phase point, so
-                                        // last_ref_pow is the previous point's reflected power.
-                                        if (tun_ref_pow < curr_min_swr)
-                                            curr_min_swr = tun_ref_pow; // use this to see if stuck in similar regions of Ref Power
+                                        // curr_min_ref_pow is reset to 99 after every phase point,
+                                        // so last_ref_pow is the previous point's reflected power.
+                                        if (tun_ref_pow < curr_min_ref_pow)
+                                            curr_min_ref_pow = tun_ref_pow; // use this to see if stuck in similar regions of Ref Power
                                         // In the last refinement stage a rise in reflected power
                                         // from one point to the next ends the search. t = 10 stops
                                         // the outer loop.
-                                        if (t == 5 && last_ref_pow > curr_min_swr)
+                                        if (t == 5 && last_ref_pow > curr_min_ref_pow)
                                         {
                                             t = 10;
                                             break; // facilitates end of t=5
@@ -541,8 +540,8 @@ public class ATUClass
 
                                     if (tun_ref_pow < curr_ref_pow || (tun_swr < last_min_swr && tun_swr < 8.0))
                                     {
-                                        ftmp = Lvalue_decimal;
-                                        C = Cvalue_decimal;
+                                        min_l = Lvalue_decimal;
+                                        min_c = Cvalue_decimal;
                                         last_min_swr = tun_swr;
                                         curr_ref_pow = tun_ref_pow;
                                         degrees_now = degrees;
@@ -551,9 +550,9 @@ public class ATUClass
                                         no_new_min_count = 0;
                                     }
 
-                                    if (tun_ref_pow < curr_min_swr)
-                                        curr_min_swr = tun_ref_pow; // use this to see if stuck in similar regions of Ref Power
-                                    if (t == 5 && last_ref_pow > curr_min_swr)
+                                    if (tun_ref_pow < curr_min_ref_pow)
+                                        curr_min_ref_pow = tun_ref_pow; // use this to see if stuck in similar regions of Ref Power
+                                    if (t == 5 && last_ref_pow > curr_min_ref_pow)
                                     {
                                         t = 10;
                                         break; // facilitates end of t=5
@@ -578,8 +577,8 @@ public class ATUClass
                             }
                         }
 
-                        last_ref_pow = curr_min_swr;
-                        curr_min_swr = 99.0;
+                        last_ref_pow = curr_min_ref_pow;
+                        curr_min_ref_pow = 99.0;
                     }
 
                     LogMessageToFile("-ITERATION +" + t + " END-", version);
@@ -590,8 +589,8 @@ public class ATUClass
                 if (now_hiZ)
                     FWC_SetHiZ(true);
                 else FWC_SetHiZ(false);
-                callSetL(ftmp);
-                callSetC(C);
+                callSetL(min_l);
+                callSetC(min_c);
                 Thread.Sleep(OFF_SLEEP);
                 setconsole_TunePower(TUN_LVL);
                 // A high reflected power reading gets a longer settle time before it is
@@ -622,12 +621,12 @@ public class ATUClass
             {
                 setconsole_TunePower(0);
                 Thread.Sleep(OFF_SLEEP);
-                callSetC(C);
-                callSetL(ftmp);
+                callSetC(min_c);
+                callSetL(min_l);
                 Thread.Sleep(500);
                 LogMessageToFile("Tune Aborted! Set to min_l, min_c", version);
                 // Save tune thing
-                save_ATU_memory(console_VFOAfreq, currentProfileName, now_hiZ, ftmp, C, last_min_swr, min_rho_mag, degrees_now);
+                save_ATU_memory(console_VFOAfreq, currentProfileName, now_hiZ, min_l, min_c, last_min_swr, min_rho_mag, degrees_now);
                 Thread.Sleep(OFF_SLEEP);
                 setconsole_TunePower(TUN_LVL);
                 Thread.Sleep(500);
@@ -646,7 +645,7 @@ public class ATUClass
         }
         else if (last_tune_result == "TuneSuccessful")
         {
-            save_ATU_memory(console_VFOAfreq, currentProfileName, now_hiZ, ftmp, C, last_min_swr, min_rho_mag, degrees_now);
+            save_ATU_memory(console_VFOAfreq, currentProfileName, now_hiZ, min_l, min_c, last_min_swr, min_rho_mag, degrees_now);
         }
         else if (last_tune_result == "TuneOK")
         {
