@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
 using System.Data;
-using System.Diagnostics;
 using static System.Math;
 using System.IO;
 using System.Windows.Forms;
-using System.Reflection;
 using System.Threading;
 
 public class ATUClass
@@ -74,7 +72,6 @@ public class ATUClass
                 // measurement.
                 if (autoMode)
                 {
-                    tmem = new TuneMemory();
                     tmem = (TuneMemory)((Hashtable)antennaProfiles[currentProfileName])[f];
                     FWC_SetATUEnable(true);
                     callSetL(tmem.min_l);
@@ -98,7 +95,6 @@ public class ATUClass
                         // f is in Hz, so it is scaled to MHz for the band lookup.
                         if (freq_is_in_current_band(f * 1E-06, console_rx1Band)) // freq_mhz
                         {
-                            tmem = new TuneMemory();
                             tmem = (TuneMemory)((Hashtable)antennaProfiles[currentProfileName])[f];
                             FWC_SetATUEnable(true);
                             callSetL(tmem.min_l);
@@ -195,7 +191,6 @@ public class ATUClass
 
                         if (memTuned)
                         {
-                            tmem = new TuneMemory();
                             tmem = (TuneMemory)((Hashtable)antennaProfiles[currentProfileName])[f];
 
                             // The memory sweep covers a full 360 degrees that ends at the stored
@@ -688,14 +683,13 @@ public class ATUClass
         double closest = Double.MaxValue;
         int closest_key = -1;
         int tmp_key = 0;
-        TuneMemory tmem = new TuneMemory();
         foreach (DictionaryEntry de in TunedHashTable)
         {
             tmp_key = (int)de.Key;
             test = System.Math.Abs(freq_Hz - tmp_key);
             if (test < closest)
             {
-                closest_key = (int)de.Key;
+                closest_key = tmp_key;
                 closest = test;
             }
         }
@@ -796,13 +790,12 @@ public class ATUClass
     /// </summary>
     private int[] StringToIntArray(string s)
     {
-        int length = s.Length;
-        int[] byte_array = new int[length];
+        int[] digit_array = new int[s.Length];
         for (int i = 0; i < s.Length; i++)
         {
-            byte_array[i] = Convert.ToInt32(s.Substring(i, 1));
+            digit_array[i] = Convert.ToInt32(s.Substring(i, 1));
         }
-        return byte_array;
+        return digit_array;
     }
 
     /// <summary>
@@ -840,7 +833,6 @@ public class ATUClass
         double w = 2 * PI * freq_Hz;
 
         double G1 = -sourceReactance / sourceResistance; // susceptance
-        double B2 = loadReactance / loadResistance; // usceptance
         double R1 = sourceResistance * (1.0 + G1 * G1);
 
         double Q1 = G1 / R1 / w;
@@ -874,7 +866,6 @@ public class ATUClass
         double w = 2 * PI * freq_Hz;
 
         double G1 = -sourceReactance / sourceResistance; // susceptance
-        double B2 = loadReactance / loadResistance; // susceptance
         double R1 = sourceResistance * (1.0 + G1 * G1);
 
         double Q1 = G1 / R1 / w;
@@ -907,7 +898,6 @@ public class ATUClass
         double Rloss = sourceResistance;
         double w = 2 * PI * freq_Hz;
         double G1 = -loadReactance / loadResistance; // susceptance
-        double B2 = sourceReactance / sourceResistance; // susceptance
         double R1 = loadResistance * (1.0 + G1 * G1);
 
         double Q1 = G1 / R1 / w;
@@ -940,7 +930,6 @@ public class ATUClass
         double Rloss = sourceResistance;
         double w = 2 * PI * freq_Hz;
         double G1 = -loadReactance / loadResistance; // susceptance
-        double B2 = sourceReactance / sourceResistance; // susceptance
         double R1 = loadResistance * (1.0 + G1 * G1);
 
         double Q1 = G1 / R1 / w;
@@ -997,9 +986,6 @@ public class ATUClass
     public ArrayList Init(string version, ref string currentProfileName, bool initialLoading, ref double high_swr, ref bool high_swr_no_limit, ref double swr_thresh, ref double swr_retune_target)
     {
         ArrayList deletedProfileList = new ArrayList();
-
-        Assembly assem = Assembly.GetExecutingAssembly();
-        FileVersionInfo fv = FileVersionInfo.GetVersionInfo(assem.Location);
 
         app_data_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MiroLix Systems\\";
 
@@ -1078,9 +1064,9 @@ public class ATUClass
                                 // Field order here must match TuneMemory.ToString. Substring(7)
                                 // strips "freqHz_" to get the integer Hz key.
                                 TuneMemory tmem = new TuneMemory();
-                                tmem.rho_mag = Double.Parse(atu_memory_array[i + 1]); ;
-                                tmem.rho_phase = Double.Parse(atu_memory_array[i + 2]); ;
-                                tmem.min_swr = Double.Parse(atu_memory_array[i + 3]); ;
+                                tmem.rho_mag = Double.Parse(atu_memory_array[i + 1]);
+                                tmem.rho_phase = Double.Parse(atu_memory_array[i + 2]);
+                                tmem.min_swr = Double.Parse(atu_memory_array[i + 3]);
                                 tmem.attempts = Int32.Parse(atu_memory_array[i + 4]);
                                 tmem.min_l = Int32.Parse(atu_memory_array[i + 5]);
                                 tmem.min_c = Int32.Parse(atu_memory_array[i + 6]);
@@ -1110,11 +1096,6 @@ public class ATUClass
         }
 
         //Initialize -- Don't touch in here
-        ArrayList deletedProfileList = new ArrayList();
-
-        Assembly assem = Assembly.GetExecutingAssembly();
-        FileVersionInfo fv = FileVersionInfo.GetVersionInfo(assem.Location);
-
         app_data_path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MiroLix Systems\\";
 
         if (!Directory.Exists(app_data_path))
@@ -1234,7 +1215,7 @@ public class ATUClass
         return tuneMemory;
     }
 
-    // Save Form Fata
+    // Save Form Data
     public static void SaveVars(string tableName, ref System.Collections.ArrayList list)
     {
         // Creates the Key/Value table on first use.
@@ -1350,7 +1331,6 @@ public class ATUClass
         int freq_Hz = (int)(console_VFOAFreq * 1000000.0);
         int quant_Freq_Hz = quantizeFreq_Hz(freq_Hz);
         TuneMemory newTune = new TuneMemory();
-        TuneMemory oldTune = new TuneMemory();
         Hashtable tmpHashTable = new Hashtable();
 
         newTune.rho_mag = min_rho_Mag;
@@ -1363,10 +1343,9 @@ public class ATUClass
         if (antennaProfiles.ContainsKey(profileName))
         {
             tmpHashTable = (Hashtable)(antennaProfiles[profileName]);
-            if (((Hashtable)(antennaProfiles[profileName])).ContainsKey(quant_Freq_Hz))
+            if (tmpHashTable.ContainsKey(quant_Freq_Hz))
             {
-                oldTune = (TuneMemory)(((Hashtable)(antennaProfiles[profileName]))[quant_Freq_Hz]);
-                newTune.attempts = oldTune.attempts + 1;
+                newTune.attempts = ((TuneMemory)tmpHashTable[quant_Freq_Hz]).attempts + 1;
             }
             else
             {
